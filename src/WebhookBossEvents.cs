@@ -50,11 +50,11 @@ internal static class WebhookBossEvents
     {
         string text;
         Character character;
-        if (VikingsWebHookPlugin.CE_BossKill_Enabled?.Value == true && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && ZNet.instance.IsServer() && (sender == ZNet.GetUID() || ZNet.instance.GetPeer(sender) is not null))
+        if (VikingsWebHookPlugin.CE_BossKill_Enabled?.Value == true && ZNet.instance != null && ZNet.instance.IsServer() && (sender == ZNet.GetUID() || ZNet.instance.GetPeer(sender) is not null))
         {
             ZDO zdo;
             GameObject gameObject;
-            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && !((UnityEngine.Object)(gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) == (UnityEngine.Object)null) && gameObject.TryGetComponent(out character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out text) && Reported.Add(bossId))
+            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) != null && gameObject.TryGetComponent(out character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out text) && Reported.Add(bossId))
             {
                 // Reported and ReportOrder form a bounded dedup. Once more than 512 IDs are held,
                 // the oldest is forgotten.

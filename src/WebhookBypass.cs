@@ -24,7 +24,7 @@ internal static class WebhookBypass
     {
         try
         {
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null || PlatformManager.DistributionPlatform is null)
+            if (ZNet.instance == null || PlatformManager.DistributionPlatform is null)
             {
                 return false;
             }

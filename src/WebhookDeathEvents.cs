@@ -42,13 +42,13 @@ internal static class WebhookDeathEvents
     {
         // Only the owning client sends, and nothing is sent if the ZDO already marks the player
         // dead.
-        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && (UnityEngine.Object)((Character)player).m_nview && ((Character)player).m_nview.IsOwner() && !((Character)player).m_nview.GetZDO().GetBool(ZDOVars.s_dead, false) && ZRoutedRpc.instance is not null)
+        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && player.m_nview && player.m_nview.IsOwner() && !player.m_nview.GetZDO().GetBool(ZDOVars.s_dead, false) && ZRoutedRpc.instance is not null)
         {
-            HitData lastHit = ((Character)player).m_lastHit;
+            HitData lastHit = player.m_lastHit;
             Character attacker = lastHit?.GetAttacker();
             // The sequence is pre-incremented, so values start at 1. The server rejects 0 or less.
             ZRoutedRpc.instance.InvokeRoutedRPC(WebhookNetwork.DeathRpc, new object[] {
-                ((Character)player).GetZDOID(),
+                player.GetZDOID(),
                 (attacker == null) ? ZDOID.None : attacker.GetZDOID(),
                 lastHit != null ? ((int)lastHit.m_hitType) : 0,
                 ++ _deathSequence

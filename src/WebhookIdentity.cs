@@ -16,14 +16,14 @@ internal static class WebhookIdentity
     {
         characterId = ZDOID.None;
         playerName = "";
-        if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null)
+        if (ZNet.instance == null)
         {
             return false;
         }
         if (sender == ZNet.GetUID())
         {
             Player player = Player.m_localPlayer;
-            if (!(UnityEngine.Object)player || string.IsNullOrWhiteSpace(player.GetPlayerName()) || WebhookBypass.IsLocalUserBypassed())
+            if (!player || string.IsNullOrWhiteSpace(player.GetPlayerName()) || WebhookBypass.IsLocalUserBypassed())
             {
                 return false;
             }
@@ -45,11 +45,11 @@ internal static class WebhookIdentity
     {
         playerName = "";
         isLocal = false;
-        if (characterId == ZDOID.None || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null)
+        if (characterId == ZDOID.None || ZNet.instance == null)
         {
             return false;
         }
-        if ((UnityEngine.Object)Player.m_localPlayer && Player.m_localPlayer.GetZDOID() == characterId)
+        if (Player.m_localPlayer && Player.m_localPlayer.GetZDOID() == characterId)
         {
             playerName = Player.m_localPlayer.GetPlayerName();
             isLocal = true;
@@ -77,7 +77,7 @@ internal static class WebhookIdentity
         }
         ZDO zdo = ZDOMan.instance?.GetZDO(characterId);
         GameObject gameObject;
-        if (zdo == null || (UnityEngine.Object)(gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) == (UnityEngine.Object)null || !gameObject.TryGetComponent(out Character character) || string.IsNullOrEmpty(character.m_name))
+        if (zdo == null || (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) == null || !gameObject.TryGetComponent(out Character character) || string.IsNullOrEmpty(character.m_name))
         {
             return "";
         }

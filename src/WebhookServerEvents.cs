@@ -62,7 +62,7 @@ internal static class WebhookServerEvents
     /// </summary>
     internal static void ReportOnline()
     {
-        if (!_online && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && ZNet.instance.IsServer())
+        if (!_online && ZNet.instance != null && ZNet.instance.IsServer())
         {
             _online = true;
             _offline = false;
@@ -76,7 +76,7 @@ internal static class WebhookServerEvents
     internal static void ReportOffline()
     {
         // Offline is sent only after online was sent, and once until Reset.
-        if (_online && !_offline && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && ZNet.instance.IsServer())
+        if (_online && !_offline && ZNet.instance != null && ZNet.instance.IsServer())
         {
             _offline = true;
             if (VikingsWebHookPlugin.CE_Server_Enabled?.Value == true)
