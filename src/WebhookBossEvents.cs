@@ -20,7 +20,6 @@ internal static class WebhookBossEvents
         private static void Prefix(Character __instance)
         {
             WebhookNetwork.Guard(delegate() { WebhookBossEvents.Report(__instance); });
-            return;
         }
     }
 
@@ -28,7 +27,6 @@ internal static class WebhookBossEvents
     {
         Reported.Clear();
         ReportOrder.Clear();
-        return;
     }
 
     internal static void Report(Character character)
@@ -48,13 +46,11 @@ internal static class WebhookBossEvents
     /// </summary>
     internal static void Receive(long sender, ZDOID bossId, ZDOID attackerId)
     {
-        string text;
-        Character character;
         if (VikingsWebHookPlugin.CE_BossKill_Enabled?.Value == true && ZNet.instance != null && ZNet.instance.IsServer() && (sender == ZNet.GetUID() || ZNet.instance.GetPeer(sender) is not null))
         {
             ZDO zdo;
             GameObject gameObject;
-            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) != null && gameObject.TryGetComponent(out character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out text) && Reported.Add(bossId))
+            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) != null && gameObject.TryGetComponent(out Character character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out string text) && Reported.Add(bossId))
             {
                 // Reported and ReportOrder form a bounded dedup. Once more than 512 IDs are held,
                 // the oldest is forgotten.

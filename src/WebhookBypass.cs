@@ -16,8 +16,7 @@ internal static class WebhookBypass
     /// </summary>
     internal static bool IsBypassedPeer(ZNetPeer? peer)
     {
-        string text;
-        return TryGetPeerHostId(peer, out text) && IsBypassedHost(text);
+        return TryGetPeerHostId(peer, out string hostId) && IsBypassedHost(hostId);
     }
 
     internal static bool IsLocalUserBypassed()

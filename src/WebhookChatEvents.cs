@@ -18,7 +18,6 @@ internal static class WebhookChatEvents
         private static void Postfix(Talker.Type type, string text)
         {
             WebhookNetwork.Guard(delegate() { WebhookChatEvents.Report(type, text); });
-            return;
         }
     }
 
@@ -31,7 +30,6 @@ internal static class WebhookChatEvents
         private static void Postfix(Vector3 position)
         {
             WebhookNetwork.Guard(delegate() { WebhookChatEvents.ReportPing(position); });
-            return;
         }
     }
 

@@ -20,7 +20,6 @@ internal static class WebhookDeathEvents
         private static void Prefix(Player __instance)
         {
             WebhookNetwork.Guard(delegate() { WebhookDeathEvents.Report(__instance); });
-            return;
         }
     }
 
@@ -29,13 +28,11 @@ internal static class WebhookDeathEvents
         DeathSequences.Clear();
         // The sequence restarts, so the first report after Reset carries 1.
         _deathSequence = 0;
-        return;
     }
 
     internal static void RemovePeer(long sender)
     {
         DeathSequences.Remove(sender);
-        return;
     }
 
     internal static void Report(Player player)
@@ -61,7 +58,7 @@ internal static class WebhookDeathEvents
         // The sender's own player ZDO must be the victim, and the sequence must exceed the last
         // one stored for that sender. A client therefore cannot report another player's death or
         // replay an old one.
-        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && sequence > 0 && WebhookIdentity.TryGetSender(sender, out ZDOID zdoid, out string target) && !(zdoid != victim) && (!DeathSequences.TryGetValue(sender, out int num) || sequence > num))
+        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && sequence > 0 && WebhookIdentity.TryGetSender(sender, out ZDOID zdoid, out string target) && zdoid == victim && (!DeathSequences.TryGetValue(sender, out int num) || sequence > num))
         {
             // The sequence is stored before the local-attacker check, so a skipped report still
             // consumes it.
@@ -88,8 +85,7 @@ internal static class WebhookDeathEvents
     /// </summary>
     internal static string GetCause(int cause)
     {
-        HitData.HitType hitType = (HitData.HitType)cause;
-        switch (hitType)
+        switch ((HitData.HitType)cause)
         {
             case HitData.HitType.Fall:
                 return "Queda";

@@ -24,7 +24,6 @@ internal static class WebhookNetwork
         private static void Postfix(ZNet __instance)
         {
             WebhookNetwork.Guard(delegate() { WebhookNetwork.Initialize(__instance); });
-            return;
         }
     }
 
@@ -57,12 +56,11 @@ internal static class WebhookNetwork
     {
         try
         {
-            action.Invoke();
+            action();
         }
         catch (Exception ex)
         {
             VikingsWebHookPlugin.Log.LogWarning("Webhook event failed: " + ex.GetType().Name);
         }
-        return;
     }
 }

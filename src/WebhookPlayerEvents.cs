@@ -20,7 +20,6 @@ internal static class WebhookPlayerEvents
         private static void Postfix(ZNet __instance, ZRpc rpc)
         {
             WebhookNetwork.Guard(delegate() { WebhookPlayerEvents.JoinedServer(__instance, rpc); });
-            return;
         }
     }
 
@@ -34,14 +33,12 @@ internal static class WebhookPlayerEvents
         private static void Prefix(ZNet __instance, ZNetPeer peer)
         {
             WebhookNetwork.Guard(delegate() { WebhookPlayerEvents.LeftServer(__instance, peer); });
-            return;
         }
     }
 
     internal static void Reset()
     {
         Joined.Clear();
-        return;
     }
 
     internal static void JoinedServer(ZNet network, ZRpc rpc)

@@ -17,7 +17,6 @@ internal static class WebhookServerEvents
         private static void Postfix()
         {
             WebhookServerEvents.ReportOnline();
-            return;
         }
     }
 
@@ -30,7 +29,6 @@ internal static class WebhookServerEvents
         private static void Prefix()
         {
             WebhookServerEvents.ReportOffline();
-            return;
         }
     }
 
@@ -40,7 +38,6 @@ internal static class WebhookServerEvents
         private static void Prefix()
         {
             WebhookServerEvents.ReportOffline();
-            return;
         }
     }
 
@@ -53,8 +50,7 @@ internal static class WebhookServerEvents
 
     internal static void Reset()
     {
-        _online = (_offline = false);
-        return;
+        _online = _offline = false;
     }
 
     /// <summary>
