@@ -50,7 +50,7 @@ internal static class WebhookBossEvents
         {
             ZDO zdo;
             GameObject gameObject;
-            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) != null && gameObject.TryGetComponent(out Character character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out string text) && Reported.Add(bossId))
+            if ((zdo = ZDOMan.instance?.GetZDO(bossId)) != null && zdo.GetOwner() == sender && (gameObject = ZNetScene.instance?.GetPrefab(zdo.GetPrefab())) != null && gameObject.TryGetComponent(out Character character) && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey) && BossNames.TryGetValue(character.m_defeatSetGlobalKey, out string bossName) && Reported.Add(bossId))
             {
                 // Reported and ReportOrder form a bounded dedup. Once more than 512 IDs are held,
                 // the oldest is forgotten.
@@ -59,8 +59,8 @@ internal static class WebhookBossEvents
                 {
                     Reported.Remove(ReportOrder.Dequeue());
                 }
-                string text2 = "Unknown";
-                if (WebhookIdentity.TryGetPlayer(attackerId, out string str, out bool isLocal))
+                string killerName = "Unknown";
+                if (WebhookIdentity.TryGetPlayer(attackerId, out string playerName, out bool isLocal))
                 {
                     // The boss ID is already recorded here, so a kill attributed to a local player
                     // is neither sent now nor later.
@@ -68,9 +68,9 @@ internal static class WebhookBossEvents
                     {
                         return;
                     }
-                    text2 = str;
+                    killerName = playerName;
                 }
-                WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_BossKill_Message?.Value ?? "**{0}** matou **{1}**", new object[] { text2, text }), VikingsWebHookPlugin.CE_BossKill_Title?.Value ?? "Morte de Chefes", VikingsWebHookPlugin.CE_BossKill_Url?.Value ?? "");
+                WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_BossKill_Message?.Value ?? "**{0}** matou **{1}**", new object[] { killerName, bossName }), VikingsWebHookPlugin.CE_BossKill_Title?.Value ?? "Morte de Chefes", VikingsWebHookPlugin.CE_BossKill_Url?.Value ?? "");
             }
         }
     }

@@ -39,15 +39,15 @@ internal static class WebhookBypass
                 return false;
             }
             HashSet<string> bypassSet = GetBypassSet();
-            string text = platformUserID.ToString().Trim();
-            if (bypassSet.Contains(text))
+            string fullId = platformUserID.ToString().Trim();
+            if (bypassSet.Contains(fullId))
             {
                 return true;
             }
             if (platformUserID.m_platform == ZNet.instance.m_steamPlatform)
             {
-                string text2 = platformUserID.m_userID.ToString().Trim();
-                if (bypassSet.Contains(text2))
+                string userId = platformUserID.m_userID.ToString().Trim();
+                if (bypassSet.Contains(userId))
                 {
                     return true;
                 }
@@ -105,10 +105,10 @@ internal static class WebhookBypass
         {
             if (peer.m_socket != null)
             {
-                string hostName2 = peer.m_socket.GetHostName();
-                if (!string.IsNullOrWhiteSpace(hostName2))
+                string hostName = peer.m_socket.GetHostName();
+                if (!string.IsNullOrWhiteSpace(hostName))
                 {
-                    hostId = hostName2.Trim();
+                    hostId = hostName.Trim();
                     return true;
                 }
             }
@@ -124,35 +124,35 @@ internal static class WebhookBypass
     /// </summary>
     private static HashSet<string> GetBypassSet()
     {
-        string text = VikingsWebHookPlugin.CE_GlobalBypassSteamIDs?.Value ?? "";
-        if (string.Equals(_cachedRaw, text, StringComparison.Ordinal))
+        string raw = VikingsWebHookPlugin.CE_GlobalBypassSteamIDs?.Value ?? "";
+        if (string.Equals(_cachedRaw, raw, StringComparison.Ordinal))
         {
             return _cachedSet;
         }
-        _cachedRaw = text;
-        _cachedSet = BuildBypassSet(text);
+        _cachedRaw = raw;
+        _cachedSet = BuildBypassSet(raw);
         return _cachedSet;
     }
 
     private static HashSet<string> BuildBypassSet(string raw)
     {
-        HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
+        HashSet<string> set = new HashSet<string>(StringComparer.Ordinal);
         if (string.IsNullOrWhiteSpace(raw))
         {
-            return hashSet;
+            return set;
         }
         // Commas, semicolons, tabs, newlines and spaces all separate entries; for example "V_1,
         // 2;x" yields V_1, 2 and x.
-        string[] array = raw.Split(new char[] { ',', ';', '\n', '\r', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-        foreach (string text in array)
+        string[] entries = raw.Split(new char[] { ',', ';', '\n', '\r', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        foreach (string entry in entries)
         {
-            string text2 = text.Trim();
-            if (!string.IsNullOrWhiteSpace(text2))
+            string trimmed = entry.Trim();
+            if (!string.IsNullOrWhiteSpace(trimmed))
             {
-                AddPlatformIdAliases(hashSet, text2);
+                AddPlatformIdAliases(set, trimmed);
             }
         }
-        return hashSet;
+        return set;
     }
 
     /// <summary>
@@ -162,25 +162,25 @@ internal static class WebhookBypass
     private static void AddPlatformIdAliases(HashSet<string> set, string value)
     {
         set.Add(value);
-        string text = value;
+        string userId = value;
         // The prefix test ignores case, but the set compares ordinally, so the written spelling is
         // kept alongside the canonical forms.
-        if (text.StartsWith("V_", StringComparison.OrdinalIgnoreCase))
+        if (userId.StartsWith("V_", StringComparison.OrdinalIgnoreCase))
         {
-            text = text.Substring(2);
+            userId = userId.Substring(2);
         }
-        else if (text.StartsWith("Steam_", StringComparison.OrdinalIgnoreCase))
+        else if (userId.StartsWith("Steam_", StringComparison.OrdinalIgnoreCase))
         {
-            text = text.Substring(6);
+            userId = userId.Substring(6);
         }
         // A remainder that is not a ulong gets no aliases.
-        if (!ulong.TryParse(text, out _))
+        if (!ulong.TryParse(userId, out _))
         {
             return;
         }
-        set.Add(text);
-        set.Add("V_" + text);
-        set.Add("Steam_" + text);
+        set.Add(userId);
+        set.Add("V_" + userId);
+        set.Add("Steam_" + userId);
     }
 
     private static string _cachedRaw = string.Empty;

@@ -71,13 +71,13 @@ internal static class WebhookChatEvents
                 return;
         }
         // The shown name comes from the server's lookup of the sender, not from the message.
-        if (!WebhookIdentity.TryGetSender(sender, out _, out string text2))
+        if (!WebhookIdentity.TryGetSender(sender, out _, out string playerName))
         {
             return;
         }
         WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_Chat_Message?.Value ?? "[{0}] **{1}**: {2}", new object[] {
             GetTypeLabel((Talker.Type)type),
-            text2,
+            playerName,
             text.Trim()
         }), VikingsWebHookPlugin.CE_Chat_Title?.Value ?? "Chat", VikingsWebHookPlugin.CE_Chat_Url?.Value ?? "");
     }

@@ -58,7 +58,7 @@ internal static class WebhookDeathEvents
         // The sender's own player ZDO must be the victim, and the sequence must exceed the last
         // one stored for that sender. A client therefore cannot report another player's death or
         // replay an old one.
-        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && sequence > 0 && WebhookIdentity.TryGetSender(sender, out ZDOID zdoid, out string target) && zdoid == victim && (!DeathSequences.TryGetValue(sender, out int num) || sequence > num))
+        if (VikingsWebHookPlugin.CE_KillFeed_Enabled?.Value == true && sequence > 0 && WebhookIdentity.TryGetSender(sender, out ZDOID characterId, out string victimName) && characterId == victim && (!DeathSequences.TryGetValue(sender, out int lastSequence) || sequence > lastSequence))
         {
             // The sequence is stored before the local-attacker check, so a skipped report still
             // consumes it.
@@ -71,12 +71,12 @@ internal static class WebhookDeathEvents
             }
             // With no attacker name, the hit type gives the cause; for example an unnamed attacker
             // with a Fall hit gives "Queda".
-            string text = WebhookIdentity.GetCharacterName(attacker);
-            if (string.IsNullOrEmpty(text))
+            string killer = WebhookIdentity.GetCharacterName(attacker);
+            if (string.IsNullOrEmpty(killer))
             {
-                text = GetCause(cause);
+                killer = GetCause(cause);
             }
-            WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_KillFeed_Message?.Value ?? "**{0}** foi morto por **{1}**", new object[] { target, text }), VikingsWebHookPlugin.CE_KillFeed_Title?.Value ?? "Mortes", VikingsWebHookPlugin.CE_KillFeed_Url?.Value ?? "");
+            WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_KillFeed_Message?.Value ?? "**{0}** foi morto por **{1}**", new object[] { victimName, killer }), VikingsWebHookPlugin.CE_KillFeed_Title?.Value ?? "Mortes", VikingsWebHookPlugin.CE_KillFeed_Url?.Value ?? "");
         }
     }
 

@@ -45,9 +45,9 @@ internal static class WebhookPlayerEvents
     {
         // Joined.Add runs before the enabled and bypass checks, so a repeated PeerInfo for the
         // same UID never reports twice. It also means the leave is tracked either way.
-        if (network.IsServer() && network.GetPeer(rpc) is ZNetPeer zNetPeer && zNetPeer.IsReady() && zNetPeer.m_uid != 0L && !string.IsNullOrWhiteSpace(zNetPeer.m_playerName) && Joined.Add(zNetPeer.m_uid) && VikingsWebHookPlugin.CE_Players_Enabled?.Value == true && !WebhookBypass.IsBypassedPeer(zNetPeer))
+        if (network.IsServer() && network.GetPeer(rpc) is ZNetPeer peer && peer.IsReady() && peer.m_uid != 0L && !string.IsNullOrWhiteSpace(peer.m_playerName) && Joined.Add(peer.m_uid) && VikingsWebHookPlugin.CE_Players_Enabled?.Value == true && !WebhookBypass.IsBypassedPeer(peer))
         {
-            WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_Players_MessageJoin?.Value ?? "✅ **{0}** conectou", new object[] { zNetPeer.m_playerName.Trim() }), VikingsWebHookPlugin.CE_Players_Title?.Value ?? "Jogador", VikingsWebHookPlugin.CE_Players_Url?.Value ?? "");
+            WebhookDiscord.Send(WebhookDiscord.SafeFormat(VikingsWebHookPlugin.CE_Players_MessageJoin?.Value ?? "✅ **{0}** conectou", new object[] { peer.m_playerName.Trim() }), VikingsWebHookPlugin.CE_Players_Title?.Value ?? "Jogador", VikingsWebHookPlugin.CE_Players_Url?.Value ?? "");
         }
     }
 
